@@ -161,8 +161,8 @@ namespace ConcentradorManager
         /// <summary>
         /// Packs each folder's files, without compression, into numbered zips of at most
         /// maxArquivos files and about maxTamanho bytes, then does the same for each subfolder.
-        /// Names come from the path below diretorioBase with backslashes changed to underscores,
-        /// e.g. base\A\B gives CONT_A_B_PACOTE1.zip.
+        /// Names come from the path below diretorioBase with the directory separators changed to
+        /// underscores, e.g. base\A\B gives CONT_A_B_PACOTE1.zip.
         /// </summary>
         public void CompactaDiretorio(String diretorio, String diretorioBase, int maxArquivos, long maxTamanho)
         {
@@ -172,7 +172,7 @@ namespace ConcentradorManager
            
             // diretorio has to start with diretorioBase, or Substring gives the wrong name or
             // throws.
-            String nomeBase = diretorio.Substring(diretorioBase.Length).Replace('\\', '_');
+            String nomeBase = diretorio.Substring(diretorioBase.Length).Replace(Path.DirectorySeparatorChar, '_');
 
             FileInfo[] files = root.GetFiles();
 
