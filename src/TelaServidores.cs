@@ -1,0 +1,314 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Forms;
+
+namespace ConcentradorManager
+{
+    /// <summary>
+    /// The server list screen: the hubs found, the devices and configuration of the selected one,
+    /// a button for each job of Manager and Servidor, and what the last action gave back.
+    /// </summary>
+    public class TelaServidores : Form
+    {
+        private Manager manager;
+        private Timer relogio = new Timer();
+        private ListView listaServidores = Lista("Nome", "Endereço", "Versão", "Tempo de vida", "SATs");
+        private ListView listaEquipamentos = Lista("Equipamento", "Documentos");
+        private TextBox textoConfiguracao = new TextBox { Multiline = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
+        private TextBox textoResultado = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, Dock = DockStyle.Fill };
+        private TextBox textoEndereco = new TextBox { Width = 110 };
+        private TextBox textoArquivo = new TextBox { Width = 200 };
+        private TextBox textoComando = new TextBox { Width = 110 };
+        private TextBox textoCodigo = new TextBox { Width = 110 };
+        private NumericUpDown numeroFrequencia = new NumericUpDown { Minimum = 1, Maximum = 86400, Width = 70 };
+        private TextBox textoPasta = new TextBox { Width = 200 };
+        private FlowLayoutPanel acoes = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
+        private bool preenchendo;
+        private Servidor servidorMostrado;
+        private String configuracaoMostrada;
+
+        public TelaServidores()
+        {
+            Text = "Concentradores";
+            Width = 1000;
+            Height = 700;
+
+            TableLayoutPanel quadros = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2 };
+            quadros.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 60));
+            quadros.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 40));
+            quadros.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            quadros.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            quadros.Controls.Add(Quadro("Servidores", listaServidores));
+            quadros.Controls.Add(Quadro("Equipamentos", listaEquipamentos));
+            quadros.Controls.Add(Quadro("Configuração", textoConfiguracao));
+            quadros.Controls.Add(Quadro("Resultado", textoResultado));
+
+            Botao("Buscar servidores", BuscarServidores);
+            Campo("Endereço:", textoEndereco);
+            Botao("Inserir", Inserir);
+            Botao("Ler configurações", LerConfiguracoes);
+            Botao("Enviar configurações", EnviarConfiguracoes);
+            Botao("Atualizar sistema", AtualizarSistema);
+            Botao("Reiniciar", Reiniciar);
+            Botao("Ver log", VerLog);
+            Campo("Arquivo:", textoArquivo);
+            Botao("Enviar arquivo", EnviarArquivo);
+            Botao("Apagar arquivo", ApagarArquivo);
+            Campo("Comando:", textoComando);
+            Botao("Enviar comando", EnviarComando);
+            Botao("Documentos", Documentos);
+            Campo("Código de ativação:", textoCodigo);
+            Campo("Frequência (s):", numeroFrequencia);
+            Botao("Salvar configuração global", SalvarConfiguracaoGlobal);
+            Campo("Pasta:", textoPasta);
+            Botao("Baixar documentos", BaixarDocumentos);
+            Botao("Criar pacotes", CriarPacotes);
+
+            Controls.Add(quadros);
+            Controls.Add(acoes);
+
+            listaServidores.SelectedIndexChanged += delegate { if (!preenchendo) MostraServidor(false); };
+            relogio.Interval = 1000;
+            relogio.Tick += Atualiza;
+            Load += Inicia;
+            FormClosed += delegate { relogio.Stop(); manager.Finaliza(); };
+        }
+
+        private static ListView Lista(params String[] colunas)
+        {
+            ListView lista = new ListView { View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false, Dock = DockStyle.Fill };
+            foreach (String coluna in colunas)
+            {
+                lista.Columns.Add(coluna, 110);
+            }
+            return lista;
+        }
+
+        private static GroupBox Quadro(String titulo, Control conteudo)
+        {
+            GroupBox quadro = new GroupBox { Text = titulo, Dock = DockStyle.Fill };
+            quadro.Controls.Add(conteudo);
+            return quadro;
+        }
+
+        private void Campo(String titulo, Control campo)
+        {
+            acoes.Controls.Add(new Label { Text = titulo, AutoSize = true, Padding = new Padding(0, 6, 0, 0) });
+            acoes.Controls.Add(campo);
+        }
+
+        private void Botao(String titulo, EventHandler acao)
+        {
+            Button botao = new Button { Text = titulo, AutoSize = true };
+            botao.Click += acao;
+            acoes.Controls.Add(botao);
+        }
+
+        private void Inicia(object sender, EventArgs e)
+        {
+            manager = new Manager();
+            manager.Inicia();
+            textoCodigo.Text = manager.registro.codigoAtivacao;
+            numeroFrequencia.Value = Math.Max(1, Math.Min(86400, manager.registro.frequencia));
+            textoPasta.Text = manager.DiretorioContingencia();
+            relogio.Start();
+        }
+
+        private void Atualiza(object sender, EventArgs e)
+        {
+            manager.Servico();
+            bool equipamentosMudaram = manager.ListaEquipamentoAtualizada();
+            Preenche(listaServidores, manager.servidores, servidor => servidor.Endereco(),
+                servidor => new[] { servidor.Nome(), servidor.Endereco(), servidor.Versao(), servidor.TempoVida(), servidor.quantidadeEstimadaSAT.ToString() });
+            MostraServidor(equipamentosMudaram);
+        }
+
+        /// <summary>
+        /// Fills a list again, keeping the item selected whose key stays.
+        /// </summary>
+        private void Preenche<T>(ListView lista, List<T> itens, Func<T, String> chave, Func<T, String[]> colunas)
+        {
+            String selecionado = lista.SelectedItems.Count > 0 ? lista.SelectedItems[0].Name : null;
+            preenchendo = true;
+            lista.BeginUpdate();
+            lista.Items.Clear();
+            foreach (T item in itens)
+            {
+                ListViewItem linha = new ListViewItem(colunas(item)) { Name = chave(item), Tag = item };
+                lista.Items.Add(linha);
+                linha.Selected = linha.Name == selecionado;
+            }
+            lista.EndUpdate();
+            preenchendo = false;
+        }
+
+        /// <summary>
+        /// Shows the devices and the configuration of the selected server when it, its devices or
+        /// its configuration changed, so that an edit in progress is kept otherwise.
+        /// </summary>
+        private void MostraServidor(bool equipamentosMudaram)
+        {
+            Servidor servidor = Selecionado<Servidor>(listaServidores);
+            if ((servidor != servidorMostrado) || equipamentosMudaram)
+            {
+                Preenche(listaEquipamentos, servidor != null ? servidor.equipamentos : new List<Equipamento>(), equipamento => equipamento.Identificacao(),
+                    equipamento => new[] { equipamento.Identificacao(), equipamento.documentos.lista.Count.ToString() });
+            }
+            String configuracao = servidor != null ? servidor.configuracao : null;
+            if ((servidor != servidorMostrado) || (configuracao != configuracaoMostrada))
+            {
+                textoConfiguracao.Text = configuracao ?? "";
+            }
+            servidorMostrado = servidor;
+            configuracaoMostrada = configuracao;
+        }
+
+        private static T Selecionado<T>(ListView lista) where T : class
+        {
+            return lista.SelectedItems.Count > 0 ? (T)lista.SelectedItems[0].Tag : null;
+        }
+
+        /// <summary>
+        /// The selected server, or null after asking the user to select one.
+        /// </summary>
+        private Servidor Servidor()
+        {
+            Servidor servidor = Selecionado<Servidor>(listaServidores);
+            if (servidor == null)
+            {
+                textoResultado.Text = "Selecione um servidor.";
+            }
+            return servidor;
+        }
+
+        private Equipamento Equipamento()
+        {
+            Equipamento equipamento = Selecionado<Equipamento>(listaEquipamentos);
+            if (equipamento == null)
+            {
+                textoResultado.Text = "Selecione um equipamento.";
+            }
+            return equipamento;
+        }
+
+        private void BuscarServidores(object sender, EventArgs e)
+        {
+            manager.BuscaServidores();
+        }
+
+        private void Inserir(object sender, EventArgs e)
+        {
+            manager.InsereServidor(textoEndereco.Text.Trim());
+            Atualiza(sender, e);
+        }
+
+        private void LerConfiguracoes(object sender, EventArgs e)
+        {
+            Servidor servidor = Servidor();
+            if (servidor != null)
+            {
+                servidor.LeConfiguracoes();
+                textoResultado.Text = "Leitura das configurações agendada.";
+            }
+        }
+
+        private void EnviarConfiguracoes(object sender, EventArgs e)
+        {
+            Servidor servidor = Servidor();
+            if (servidor != null)
+            {
+                servidor.EnviaConfiguracoes(textoConfiguracao.Text.Replace("\r\n", "\n").Replace('\n', ';'));
+                textoResultado.Text = "Envio das configurações agendado.";
+            }
+        }
+
+        private void AtualizarSistema(object sender, EventArgs e)
+        {
+            Servidor servidor = Servidor();
+            if (servidor != null)
+            {
+                servidor.AtualizaSistema();
+                textoResultado.Text = "Atualização do sistema agendada.";
+            }
+        }
+
+        private void Reiniciar(object sender, EventArgs e)
+        {
+            Servidor servidor = Servidor();
+            if (servidor != null)
+            {
+                servidor.ReiniciarSistema();
+                textoResultado.Text = "Reinício agendado.";
+            }
+        }
+
+        private void VerLog(object sender, EventArgs e)
+        {
+            Servidor servidor = Servidor();
+            if (servidor != null)
+            {
+                textoResultado.Text = servidor.BuscaLog();
+            }
+        }
+
+        private void EnviarArquivo(object sender, EventArgs e)
+        {
+            Servidor servidor = Servidor();
+            if (servidor != null)
+            {
+                textoResultado.Text = servidor.EnviaArquivo(textoArquivo.Text) ?? "Envio do arquivo agendado.";
+            }
+        }
+
+        private void ApagarArquivo(object sender, EventArgs e)
+        {
+            Servidor servidor = Servidor();
+            if (servidor != null)
+            {
+                servidor.ApagaArquivo(textoArquivo.Text);
+                textoResultado.Text = "Remoção do arquivo agendada.";
+            }
+        }
+
+        private void EnviarComando(object sender, EventArgs e)
+        {
+            Servidor servidor = Servidor();
+            Equipamento equipamento = servidor != null ? Equipamento() : null;
+            if (equipamento != null)
+            {
+                textoResultado.Text = servidor.EnviaComandoEquipamento(equipamento, "sat|" + equipamento.Identificacao() + "|" + textoComando.Text);
+            }
+        }
+
+        private void Documentos(object sender, EventArgs e)
+        {
+            Equipamento equipamento = Equipamento();
+            if (equipamento != null)
+            {
+                manager.BuscaDocumentosSAT(equipamento.Identificacao());
+                textoResultado.Text = manager.VerificaRetornoDocumentosSAT();
+            }
+        }
+
+        private void SalvarConfiguracaoGlobal(object sender, EventArgs e)
+        {
+            manager.registro.codigoAtivacao = textoCodigo.Text;
+            manager.registro.frequencia = (int)numeroFrequencia.Value;
+            manager.registro.Salva();
+            manager.EnviaConfiguracaoGlobal();
+            textoResultado.Text = "Configuração global salva.";
+        }
+
+        private void BaixarDocumentos(object sender, EventArgs e)
+        {
+            textoResultado.Text = manager.BuscaDownloadDocumentosSAT(textoPasta.Text)
+                ? "Documentos baixados."
+                : "Não foi possível baixar os documentos.";
+        }
+
+        private void CriarPacotes(object sender, EventArgs e)
+        {
+            textoResultado.Text = manager.CriaPacotes(textoPasta.Text) ?? "Pacotes criados.";
+        }
+    }
+}
