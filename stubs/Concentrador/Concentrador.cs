@@ -65,7 +65,7 @@ class Concentrador
             MemoryStream pedido = new MemoryStream();
             fluxo.CopyTo(pedido);
             IPAddress remetente = ((IPEndPoint)cliente.Client.RemoteEndPoint).Address;
-            byte[] resposta = Encoding.UTF8.GetBytes(Trata(Encoding.UTF8.GetString(pedido.ToArray()), remetente) ?? "");
+            byte[] resposta = Encoding.UTF8.GetBytes(Trata(Encoding.UTF8.GetString(pedido.ToArray()), remetente, false) ?? "");
             fluxo.Write(resposta, 0, resposta.Length);
         }
     }
@@ -88,7 +88,7 @@ class Concentrador
             }
             else
             {
-                String resposta = Trata(texto, origem.Address);
+                String resposta = Trata(texto, origem.Address, true);
                 if (!String.IsNullOrEmpty(resposta) && texto.StartsWith("C|"))
                 {
                     Envia(resposta, new IPEndPoint(origem.Address, Int32.Parse(texto.Split('|')[3])));
@@ -114,7 +114,7 @@ class Concentrador
     /// <summary>
     /// Handles one request and gives the reply that goes back in place (null or "" for none).
     /// </summary>
-    String Trata(String texto, IPAddress remetente)
+    String Trata(String texto, IPAddress remetente, bool udp)
     {
         lock (trava)
         {
@@ -137,7 +137,7 @@ class Concentrador
             respondidos++;
             String[] pedido = texto.Split(new[] { '|' }, 8);
             String dados = pedido.Length > 7 ? pedido[7] : "";
-            return Comando(Int32.Parse(pedido[5]), dados, pedido[2], Int32.Parse(pedido[3]), remetente);
+            return Comando(Int32.Parse(pedido[5]), dados, pedido[2], Int32.Parse(pedido[3]), remetente, udp);
         }
     }
 
@@ -156,12 +156,12 @@ class Concentrador
         return resposta;
     }
 
-    String Comando(int comando, String dados, String sequencia, int porta, IPAddress remetente)
+    String Comando(int comando, String dados, String sequencia, int porta, IPAddress remetente, bool udp)
     {
         switch (comando)
         {
             case 1:
-                Anota("1 status");
+                Anota("1 status" + (udp ? " por UDP" : ""));
                 return Resposta(sequencia, porta, 2, 0, Status());
             case 3:
                 Anota("3 equipamentos " + dados);
