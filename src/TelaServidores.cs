@@ -20,7 +20,9 @@ namespace ConcentradorManager
         private TextBox textoArquivo = new TextBox { Width = 200 };
         private TextBox textoComando = new TextBox { Width = 110 };
         private TextBox textoCodigo = new TextBox { Width = 110 };
-        private NumericUpDown numeroFrequencia = new NumericUpDown { Minimum = 1, Maximum = 86400, Width = 70 };
+        // Two seconds at least: a search waits a second for SSDP replies, and a shorter period
+        // would be due again before the search ends, so Servico would never return.
+        private NumericUpDown numeroFrequencia = new NumericUpDown { Minimum = 2, Maximum = 86400, Width = 70 };
         private TextBox textoPasta = new TextBox { Width = 200 };
         private FlowLayoutPanel acoes = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true };
         private bool preenchendo;
@@ -84,10 +86,15 @@ namespace ConcentradorManager
             return lista;
         }
 
-        private static GroupBox Quadro(String titulo, Control conteudo)
+        /// <summary>
+        /// A title over a control. Mono does not let a multi-line text box fill a GroupBox, so
+        /// this is a panel with a label.
+        /// </summary>
+        private static Panel Quadro(String titulo, Control conteudo)
         {
-            GroupBox quadro = new GroupBox { Text = titulo, Dock = DockStyle.Fill };
+            Panel quadro = new Panel { Dock = DockStyle.Fill };
             quadro.Controls.Add(conteudo);
+            quadro.Controls.Add(new Label { Text = titulo, Dock = DockStyle.Top });
             return quadro;
         }
 
@@ -109,7 +116,7 @@ namespace ConcentradorManager
             manager = new Manager();
             manager.Inicia();
             textoCodigo.Text = manager.registro.codigoAtivacao;
-            numeroFrequencia.Value = Math.Max(1, Math.Min(86400, manager.registro.frequencia));
+            numeroFrequencia.Value = Math.Max(2, Math.Min(86400, manager.registro.frequencia));
             textoPasta.Text = manager.DiretorioContingencia();
             relogio.Start();
         }
