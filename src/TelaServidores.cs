@@ -176,26 +176,18 @@ namespace ConcentradorManager
         }
 
         /// <summary>
-        /// The selected server, or null after asking the user to select one.
+        /// Runs a job on the selected server and gives what it gave back, or asks for a server.
         /// </summary>
-        private Servidor Servidor()
+        private String NoServidor(Func<Servidor, String> acao)
         {
             Servidor servidor = Selecionado<Servidor>(listaServidores);
-            if (servidor == null)
-            {
-                textoResultado.Text = "Selecione um servidor.";
-            }
-            return servidor;
+            return servidor != null ? acao(servidor) : "Selecione um servidor.";
         }
 
-        private Equipamento Equipamento()
+        private String NoEquipamento(Func<Equipamento, String> acao)
         {
             Equipamento equipamento = Selecionado<Equipamento>(listaEquipamentos);
-            if (equipamento == null)
-            {
-                textoResultado.Text = "Selecione um equipamento.";
-            }
-            return equipamento;
+            return equipamento != null ? acao(equipamento) : "Selecione um equipamento.";
         }
 
         private void BuscarServidores(object sender, EventArgs e)
@@ -211,90 +203,53 @@ namespace ConcentradorManager
 
         private void LerConfiguracoes(object sender, EventArgs e)
         {
-            Servidor servidor = Servidor();
-            if (servidor != null)
-            {
-                servidor.LeConfiguracoes();
-                textoResultado.Text = "Leitura das configurações agendada.";
-            }
+            textoResultado.Text = NoServidor(servidor => { servidor.LeConfiguracoes(); return "Leitura das configurações agendada."; });
         }
 
         private void EnviarConfiguracoes(object sender, EventArgs e)
         {
-            Servidor servidor = Servidor();
-            if (servidor != null)
-            {
-                servidor.EnviaConfiguracoes(textoConfiguracao.Text.Replace("\r\n", "\n").Replace('\n', ';'));
-                textoResultado.Text = "Envio das configurações agendado.";
-            }
+            String configuracao = textoConfiguracao.Text.Replace("\r\n", "\n").Replace('\n', ';');
+            textoResultado.Text = NoServidor(servidor => { servidor.EnviaConfiguracoes(configuracao); return "Envio das configurações agendado."; });
         }
 
         private void AtualizarSistema(object sender, EventArgs e)
         {
-            Servidor servidor = Servidor();
-            if (servidor != null)
-            {
-                servidor.AtualizaSistema();
-                textoResultado.Text = "Atualização do sistema agendada.";
-            }
+            textoResultado.Text = NoServidor(servidor => { servidor.AtualizaSistema(); return "Atualização do sistema agendada."; });
         }
 
         private void Reiniciar(object sender, EventArgs e)
         {
-            Servidor servidor = Servidor();
-            if (servidor != null)
-            {
-                servidor.ReiniciarSistema();
-                textoResultado.Text = "Reinício agendado.";
-            }
+            textoResultado.Text = NoServidor(servidor => { servidor.ReiniciarSistema(); return "Reinício agendado."; });
         }
 
         private void VerLog(object sender, EventArgs e)
         {
-            Servidor servidor = Servidor();
-            if (servidor != null)
-            {
-                textoResultado.Text = servidor.BuscaLog();
-            }
+            textoResultado.Text = NoServidor(servidor => servidor.BuscaLog());
         }
 
         private void EnviarArquivo(object sender, EventArgs e)
         {
-            Servidor servidor = Servidor();
-            if (servidor != null)
-            {
-                textoResultado.Text = servidor.EnviaArquivo(textoArquivo.Text) ?? "Envio do arquivo agendado.";
-            }
+            textoResultado.Text = NoServidor(servidor => servidor.EnviaArquivo(textoArquivo.Text) ?? "Envio do arquivo agendado.");
         }
 
         private void ApagarArquivo(object sender, EventArgs e)
         {
-            Servidor servidor = Servidor();
-            if (servidor != null)
-            {
-                servidor.ApagaArquivo(textoArquivo.Text);
-                textoResultado.Text = "Remoção do arquivo agendada.";
-            }
+            textoResultado.Text = NoServidor(servidor => { servidor.ApagaArquivo(textoArquivo.Text); return "Remoção do arquivo agendada."; });
         }
 
         private void EnviarComando(object sender, EventArgs e)
         {
-            Servidor servidor = Servidor();
-            Equipamento equipamento = servidor != null ? Equipamento() : null;
-            if (equipamento != null)
-            {
-                textoResultado.Text = servidor.EnviaComandoEquipamento(equipamento, "sat|" + equipamento.Identificacao() + "|" + textoComando.Text);
-            }
+            textoResultado.Text = NoServidor(servidor => NoEquipamento(equipamento =>
+                servidor.EnviaComandoEquipamento(equipamento, "sat|" + equipamento.Identificacao() + "|" + textoComando.Text)));
         }
 
         private void Documentos(object sender, EventArgs e)
         {
-            Equipamento equipamento = Equipamento();
-            if (equipamento != null)
+            textoResultado.Text = NoEquipamento(equipamento =>
             {
                 manager.BuscaDocumentosSAT(equipamento.Identificacao());
-                textoResultado.Text = manager.VerificaRetornoDocumentosSAT();
-            }
+                return manager.VerificaRetornoDocumentosSAT();
+            });
         }
 
         private void SalvarConfiguracaoGlobal(object sender, EventArgs e)
