@@ -28,7 +28,6 @@ namespace ConcentradorManager.Tests
 
         public Concentrador(String endereco, String nome, String loja)
         {
-            Environment.SetEnvironmentVariable("CONCENTRADOR_BROADCAST", "127.255.255.255");
             processo = Process.Start(new ProcessStartInfo("mono",
                 "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Concentrador.exe") + "\" " + endereco + " \"" + nome + "\" \"" +
                 Path.Combine(Raiz.Caminho, "stubs", "dados", loja) + "\"") { UseShellExecute = false });
