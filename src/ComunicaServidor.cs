@@ -88,7 +88,6 @@ namespace ConcentradorManager
             }
             catch (Exception)
             {
-                comandoEnviar.recebido = null;
                 return 0;
             }
             return 1;
