@@ -59,16 +59,19 @@ namespace ConcentradorManager
         public bool ListaEquipamentoAtualizada()
         {
             bool atualizado = false;
-            servidores.ForEach(
-                delegate (Servidor lido)
-                {
-                    if (lido.equipamentoAtualizado)
+            lock (servidores)
+            {
+                servidores.ForEach(
+                    delegate (Servidor lido)
                     {
-                        lido.equipamentoAtualizado = false;
-                        atualizado = true;
+                        if (lido.equipamentoAtualizado)
+                        {
+                            lido.equipamentoAtualizado = false;
+                            atualizado = true;
+                        }
                     }
-                }
-            );
+                );
+            }
             return atualizado;
         }
 
@@ -78,15 +81,18 @@ namespace ConcentradorManager
         public Servidor BuscaServidor(String ip)
         {
             Servidor encontrado = null;
-            servidores.ForEach(
-                delegate (Servidor lido)
-                {
-                    if (lido.Endereco().Equals(ip))
+            lock (servidores)
+            {
+                servidores.ForEach(
+                    delegate (Servidor lido)
                     {
-                        encontrado = lido;
+                        if (lido.Endereco().Equals(ip))
+                        {
+                            encontrado = lido;
+                        }
                     }
-                }
-            );
+                );
+            }
             
             return encontrado;
         }
@@ -114,7 +120,8 @@ namespace ConcentradorManager
 
         /// <summary>
         /// Every exception from ProcessaComando is printed and the method returns 0, so the receive
-        /// thread and callers keep running.
+        /// thread and callers keep running. The server list is locked meanwhile, because the
+        /// receive thread calls this while Servico and the screen go through the list.
         /// </summary>
         public int RecebeComando(ComandoRede comando)
         {
@@ -122,7 +129,10 @@ namespace ConcentradorManager
 
             try
             {
-                resp = ProcessaComando(comando);
+                lock (servidores)
+                {
+                    resp = ProcessaComando(comando);
+                }
             }
             catch (Exception e)
             {
@@ -538,12 +548,15 @@ namespace ConcentradorManager
                 comunica.EnviaComando(comunica.ComandoUDP(brodcast, comunica.PreparaComando(brodcast, 1, InfoServidor())));
             }
 
-            foreach (Servidor servidor in servidores)
+            lock (servidores)
             {
-                if (servidor.ip > 0)
+                foreach (Servidor servidor in servidores)
                 {
-                    ComandoRede comando = comunica.ComandoTCP(servidor.ip, comunica.PreparaComando(servidor.ip, 1, registro.DadosConfiguracaoGlobal()));
-                    agendamento.Agenda(ComandoAgendado, comando, 1);
+                    if (servidor.ip > 0)
+                    {
+                        ComandoRede comando = comunica.ComandoTCP(servidor.ip, comunica.PreparaComando(servidor.ip, 1, registro.DadosConfiguracaoGlobal()));
+                        agendamento.Agenda(ComandoAgendado, comando, 1);
+                    }
                 }
             }
         }
@@ -563,16 +576,19 @@ namespace ConcentradorManager
         /// </summary>
         public void Servico()
         {
-            agendamento.Executa();
+            lock (servidores)
+            {
+                agendamento.Executa();
 
-            LimpaServidoresDesconectados();
+                LimpaServidoresDesconectados();
 
-            servidores.ForEach(
-                delegate(Servidor item)
-                {
-                    item.agendamento.Executa();
-                }
-            );
+                servidores.ForEach(
+                    delegate(Servidor item)
+                    {
+                        item.agendamento.Executa();
+                    }
+                );
+            }
         }
         public String InfoServidor()
         {

@@ -121,13 +121,19 @@ namespace ConcentradorManager
             relogio.Start();
         }
 
+        /// <summary>
+        /// Holds the server list, which the receive thread also changes, while the lists are filled.
+        /// </summary>
         private void Atualiza(object sender, EventArgs e)
         {
-            manager.Servico();
-            bool equipamentosMudaram = manager.ListaEquipamentoAtualizada();
-            Preenche(listaServidores, manager.servidores, servidor => servidor.Endereco(),
-                servidor => new[] { servidor.Nome(), servidor.Endereco(), servidor.Versao(), servidor.TempoVida(), servidor.quantidadeEstimadaSAT.ToString() });
-            MostraServidor(equipamentosMudaram);
+            lock (manager.servidores)
+            {
+                manager.Servico();
+                bool equipamentosMudaram = manager.ListaEquipamentoAtualizada();
+                Preenche(listaServidores, manager.servidores, servidor => servidor.Endereco(),
+                    servidor => new[] { servidor.Nome(), servidor.Endereco(), servidor.Versao(), servidor.TempoVida(), servidor.quantidadeEstimadaSAT.ToString() });
+                MostraServidor(equipamentosMudaram);
+            }
         }
 
         /// <summary>

@@ -57,6 +57,27 @@ namespace ConcentradorManager.Tests
         }
 
         [Fact]
+        public void Status_na_thread_de_recebimento_nao_atrapalha_o_Servico()
+        {
+            // Each status adds a server. The run stays under the 1 s after which the commands
+            // queued for them would go out.
+            Manager manager = new Manager();
+            DateTime fim = DateTime.Now.AddMilliseconds(500);
+            Thread recebimento = new Thread(() =>
+            {
+                for (UInt32 ip = 0; DateTime.Now < fim; ip++)
+                {
+                    manager.RecebeComando(new ComandoRede { recebido = "S|" + (127 + (ip << 16)) + "|1|6061|1|2|0|0|5|0|1|4|COD" });
+                }
+            });
+            recebimento.Start();
+            while (recebimento.IsAlive)
+            {
+                manager.Servico();
+            }
+        }
+
+        [Fact]
         public void Equipamento_le_bloco_e_resposta_do_SAT()
         {
             Equipamento equipamento = new Equipamento("111", new Registro());
