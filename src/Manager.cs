@@ -193,25 +193,31 @@ namespace ConcentradorManager
 
                 ZipStorer compressa = ZipStorer.Create(diretorioBase + "\\CONT" + nomeBase + "_PACOTE"+contArquivo+".zip", "");
 
-                while ((arquivos < maxArquivos)&&(x < files.Length))
+                try
                 {
-                    tamanho += files[x].Length;
-                    
-                    // The first file always goes in, even when it alone is over the limit, so the
-                    // loop always moves forward. A file that would go over the limit starts the
-                    // next package. The next package re-counts from zero, so its size is not
-                    // counted twice.
-                    if ((tamanho > maxTamanho) && (arquivos > 0))
+                    while ((arquivos < maxArquivos)&&(x < files.Length))
                     {
-                        break;
+                        tamanho += files[x].Length;
+
+                        // The first file always goes in, even when it alone is over the limit, so
+                        // the loop always moves forward. A file that would go over the limit starts
+                        // the next package. The next package re-counts from zero, so its size is
+                        // not counted twice.
+                        if ((tamanho > maxTamanho) && (arquivos > 0))
+                        {
+                            break;
+                        }
+                        compressa.AddFile(ZipStorer.Compression.Store, files[x].FullName, files[x].Name, "");
+
+                        x++;
+                        arquivos++;
                     }
-                    compressa.AddFile(ZipStorer.Compression.Store, files[x].FullName, files[x].Name, "");
-
-                    x++;
-                    arquivos++;
                 }
-
-                compressa.Close();
+                finally
+                {
+                    // Closed also when a file cannot be read, so the zip is not left open.
+                    compressa.Close();
+                }
 
                 contArquivo++;
             }
@@ -365,7 +371,7 @@ namespace ConcentradorManager
             }
             
             //Recebe o pacote de Status
-            retorno.Trim();
+            retorno = retorno.Trim();
             String[] campos = retorno.Split('|');
 
             String[] dadosComando = null;
