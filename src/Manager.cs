@@ -59,19 +59,16 @@ namespace ConcentradorManager
         public bool ListaEquipamentoAtualizada()
         {
             bool atualizado = false;
-            lock (servidores)
-            {
-                servidores.ForEach(
-                    delegate (Servidor lido)
+            servidores.ForEach(
+                delegate (Servidor lido)
+                {
+                    if (lido.equipamentoAtualizado)
                     {
-                        if (lido.equipamentoAtualizado)
-                        {
-                            lido.equipamentoAtualizado = false;
-                            atualizado = true;
-                        }
+                        lido.equipamentoAtualizado = false;
+                        atualizado = true;
                     }
-                );
-            }
+                }
+            );
             return atualizado;
         }
 
