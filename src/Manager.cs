@@ -543,12 +543,12 @@ namespace ConcentradorManager
         {
             BuscaSSDP();
 
-            UInt32 brodcast = UInt32.MaxValue;
+            UInt32 broadcast = UInt32.MaxValue;
 
             // The UDP broadcast goes out only when the activation code has at least 8 characters.
             if (registro.codigoAtivacao.Length >= 8)
             {
-                comunica.EnviaComando(comunica.ComandoUDP(brodcast, comunica.PreparaComando(brodcast, 1, InfoServidor())));
+                comunica.EnviaComando(comunica.ComandoUDP(broadcast, comunica.PreparaComando(broadcast, 1, InfoServidor())));
             }
 
             lock (servidores)
