@@ -40,9 +40,7 @@ namespace ConcentradorManager
             // Both end up as the same ip value.
             if (endereco.Contains('.'))
             {
-                IPAddress teste = IPAddress.Parse(endereco);
-
-                ip = (uint)teste.Address;
+                ip = (uint)IPAddress.Parse(endereco).Address;
             }
             else
             {
